@@ -63,7 +63,7 @@ namespace Microsoft.Kinect.Tools
         {
             get
             {
-                if (state == KStudioPlaybackState.Playing && clock.Elapsed + stepped >= Length)
+                if (state == KStudioPlaybackState.Playing && Played >= Length)
                 {
                     Stop();
                 }
@@ -73,12 +73,16 @@ namespace Microsoft.Kinect.Tools
 
         public uint CurrentLoopIteration
         {
-            get { return Duration > TimeSpan.Zero ? (uint)Math.Min(Played.Ticks / Duration.Ticks, LoopCount) : 0; }
+            get { return LoopIteration(Played); }
         }
 
         public TimeSpan CurrentRelativeTime
         {
-            get { return Played - Duration * CurrentLoopIteration; }
+            get
+            {
+                TimeSpan played = Played;
+                return played - Duration * LoopIteration(played);
+            }
         }
 
         /// <summary>
@@ -89,9 +93,21 @@ namespace Microsoft.Kinect.Tools
             get { return TimeSpan.FromTicks(Duration.Ticks * (LoopCount + 1L)); }
         }
 
+        /// <summary>
+        /// The time played over all passes, at most Length.
+        /// </summary>
         private TimeSpan Played
         {
-            get { return clock.Elapsed + stepped < Length ? clock.Elapsed + stepped : Length; }
+            get
+            {
+                TimeSpan played = clock.Elapsed + stepped;
+                return played < Length ? played : Length;
+            }
+        }
+
+        private uint LoopIteration(TimeSpan played)
+        {
+            return Duration > TimeSpan.Zero ? (uint)Math.Min(played.Ticks / Duration.Ticks, LoopCount) : 0;
         }
 
         public void Start()
