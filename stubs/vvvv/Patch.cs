@@ -36,7 +36,7 @@ namespace VVVV.Hosting
                 {
                     string name = field.GetCustomAttribute<InputAttribute>().Name;
                     object link = nodes.Where(other => other != node).Select(other => other.Outputs.GetValueOrDefault(name))
-                                       .FirstOrDefault(output => output != null && output.GetType() == typeof(Spread<>).MakeGenericType(SliceType(field)));
+                                       .FirstOrDefault(output => field.FieldType.IsInstanceOfType(output));
                     if (link != null)
                     {
                         field.SetValue(node.Plugin, link);
