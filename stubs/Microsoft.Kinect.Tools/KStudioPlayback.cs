@@ -40,15 +40,15 @@ namespace Microsoft.Kinect.Tools
             string[] clip = File.ReadAllLines(filePath);
             foreach (Guid id in dataTypeIds)
             {
-                if (!clip.Any(line => line.StartsWith("stream " + id)))
+                if (!clip.Any(line => line.StartsWith(KStudioRecording.StreamLine + id)))
                 {
                     throw new InvalidDataException("The clip " + filePath + " has no " + Sensor.StreamNames[id] + " stream");
                 }
             }
-            string duration = clip.FirstOrDefault(line => line.StartsWith("duration "));
+            string duration = clip.FirstOrDefault(line => line.StartsWith(KStudioRecording.DurationLine));
             if (duration != null)
             {
-                Duration = TimeSpan.ParseExact(duration.Substring("duration ".Length), "c", CultureInfo.InvariantCulture);
+                Duration = TimeSpan.ParseExact(duration.Substring(KStudioRecording.DurationLine.Length), "c", CultureInfo.InvariantCulture);
             }
         }
 

@@ -29,6 +29,8 @@ namespace Microsoft.Kinect.Tools
     public class KStudioRecording
     {
         internal const string ClipHeader = "# Kinect2Studio stand-in clip: the stand-in's own text format, not Kinect Studio's";
+        internal const string StreamLine = "stream ";
+        internal const string DurationLine = "duration ";
 
         private readonly Stopwatch clock = new Stopwatch();
         private readonly string filePath;
@@ -78,7 +80,7 @@ namespace Microsoft.Kinect.Tools
                 Directory.CreateDirectory(filePath);
                 clipPath = Path.Combine(filePath, DateTime.Now.ToString("yyyyMMdd-HHmmss-fffffff", CultureInfo.InvariantCulture) + ".clip");
             }
-            File.WriteAllLines(clipPath, new[] { ClipHeader }.Concat(dataTypeIds.Select(id => "stream " + id + " " + Sensor.StreamNames[id])));
+            File.WriteAllLines(clipPath, new[] { ClipHeader }.Concat(dataTypeIds.Select(id => StreamLine + id + " " + Sensor.StreamNames[id])));
             State = KStudioRecordingState.Recording;
             clock.Start();
         }
@@ -87,7 +89,7 @@ namespace Microsoft.Kinect.Tools
         {
             clock.Stop();
             State = KStudioRecordingState.Stopped;
-            File.AppendAllLines(clipPath, new[] { "duration " + clock.Elapsed.ToString("c", CultureInfo.InvariantCulture) });
+            File.AppendAllLines(clipPath, new[] { DurationLine + clock.Elapsed.ToString("c", CultureInfo.InvariantCulture) });
         }
     }
 }
