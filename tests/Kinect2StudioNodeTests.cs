@@ -102,20 +102,30 @@ namespace Kinect2Studio.Tests
             Assert.Equal("Disabled", client.FOutputStatus[0]);
         }
 
+        /// <summary>
+        /// Record is held, as a toggle holds it: the one recording runs on.
+        /// </summary>
         [Fact]
         public void RecorderRecordsDepthAndIrUntilStop()
         {
-            StartRecording();
+            recorder.FInputEnableDepth[0] = true;
+            recorder.FInputEnableIR[0] = true;
+            recorder.FInputRecord[0] = true;
+            Frame();
+            Assert.Equal("Recording", recorder.FOutputStatus[0]);
+            FrameUntil(() => recorder.FOutputDuration[0] > 0.1 && recorder.FOutputBufferUsage[0] > 0);
             Assert.Equal("Recording", recorder.FOutputStatus[0]);
             Assert.Single(Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
-            double started = recorder.FOutputDuration[0];
-            FrameUntil(() => recorder.FOutputDuration[0] > started && recorder.FOutputBufferUsage[0] > 0);
 
+            recorder.FInputRecord[0] = false;
             Pulse(recorder.FInputStop);
             Assert.Equal("Idle", recorder.FOutputStatus[0]);
             Assert.Equal(0u, recorder.FOutputBufferUsage[0]);
         }
 
+        /// <summary>
+        /// Play is held through the first pass, as a toggle holds it: the one playback runs on.
+        /// </summary>
         [Fact]
         public void PlayerPlaysTheRecordedClipLoopCountTimesMoreAndStops()
         {
@@ -123,10 +133,12 @@ namespace Kinect2Studio.Tests
             player.FInputEnableDepth[0] = true;
             player.FInputEnableIR[0] = true;
             player.FInputLoopCount[0] = 1;
-            Pulse(player.FInputPlay);
+            player.FInputPlay[0] = true;
+            Frame();
             Assert.Equal("Playing", player.FOutputStatus[0]);
             Assert.True(player.FOutputDuration[0] >= recorder.FOutputDuration[0]);
             FrameUntil(() => player.FOutputLoopIteration[0] == 1);
+            player.FInputPlay[0] = false;
             FrameUntil(() => player.FOutputStatus[0] == "Idle");
 
             player.FInputLoopCount[0] = 5;
@@ -189,6 +201,10 @@ namespace Kinect2Studio.Tests
 
             StartRecording();
             Pulse(client.FInputReset);
+            Assert.Same(second, client.FOutputClient[0]);
+
+            client.FInputReset = new Spread<bool>(0);
+            Frame();
             Assert.Same(second, client.FOutputClient[0]);
         }
     }

@@ -68,9 +68,7 @@ namespace VVVV.Nodes
             }
             else
             {
-                // FInputReset[0] is read without a slice count check here, while InitializeClient
-                // checks it first.
-                if (client == null || FInputReset[0])
+                if (client == null || (FInputReset.SliceCount > 0 && FInputReset[0]))
                 {
                     InitializeClient();
                 }

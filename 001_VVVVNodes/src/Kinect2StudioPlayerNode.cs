@@ -66,9 +66,9 @@ namespace VVVV.Nodes
         string status = "Idle";
         
         /// <summary>
-        /// Resumes a paused playback instead of creating a new one; otherwise builds the stream
-        /// selection and starts a fresh playback, leaving status unchanged from the last failing
-        /// check.
+        /// Resumes a paused playback and leaves a playing one to run instead of creating a new one;
+        /// otherwise builds the stream selection and starts a fresh playback, leaving status
+        /// unchanged from the last failing check.
         /// </summary>
         void StartPlayback(string filePath, uint loopCount)
         {
@@ -99,6 +99,12 @@ namespace VVVV.Nodes
                 return;
             }
 
+            if (playback != null && playback.State == KStudioPlaybackState.Playing)
+            {
+                status = "Playing";
+                return;
+            }
+
             KStudioEventStreamSelectorCollection eventStreams = new KStudioEventStreamSelectorCollection();
             bool enabled = true;
 
@@ -125,7 +131,13 @@ namespace VVVV.Nodes
                 // The Pause flag is passed at creation; Start is called right after, with
                 // LoopCount set before it.
                 var playbackFlags = KStudioPlaybackFlags.Pause;                
+                var stopped = playback;
                 playback = client.CreatePlayback(filePath, eventStreams, playbackFlags);                
+                // The stopped playback that the new one replaces is released.
+                if (stopped != null)
+                {
+                    stopped.Dispose();
+                }
                 
                 status = "Playing";
 
@@ -187,7 +199,7 @@ namespace VVVV.Nodes
                 }
 
                 // Play is level-triggered: while it stays true, StartPlayback runs every frame
-                // and, unless the playback is paused, builds a new one each time.
+                // and builds a new playback only when none is playing or paused.
                 if (FInputPlay.SliceCount > 0 && FInputPlay[0])
                 {
                      if (FInputFilePath.SliceCount > 0)

@@ -78,6 +78,13 @@ namespace VVVV.Nodes
         /// </summary>
         void StartRecording(string filePath, uint bufferSize)
         {
+            // A running recording is left to run, so a held Record does not start another.
+            if (recording != null && recording.State == KStudioRecordingState.Recording)
+            {
+                status = "Recording";
+                return;
+            }
+
             if (FInputClient.SliceCount > 0)
             {
                 client = FInputClient[0];
@@ -158,8 +165,8 @@ namespace VVVV.Nodes
                     status = "Idle";
                 }
 
-                // Record is level-triggered: each frame it is true, a new recording is created and
-                // started, replacing the reference held in recording.
+                // Record is level-triggered: each frame it is true, StartRecording runs and starts a
+                // recording unless one is running.
                 if (FInputRecord.SliceCount > 0 && FInputRecord[0])
                 {
                     if (FInputFilePath.SliceCount > 0)

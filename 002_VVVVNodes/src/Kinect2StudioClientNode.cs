@@ -56,9 +56,7 @@ namespace VVVV.Nodes
             }
             else
             {
-                // Indexes Reset without a SliceCount check, unlike InitializeClient, so an empty
-                // Reset spread reaches this index.
-                if (client == null || FInputReset[0] == true)
+                if (client == null || (FInputReset.SliceCount > 0 && FInputReset[0] == true))
                 {
                     InitializeClient();
                 }

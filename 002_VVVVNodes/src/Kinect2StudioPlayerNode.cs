@@ -85,11 +85,15 @@ namespace VVVV.Nodes
                 client.ConnectToService();
             }
 
-            // Only a paused playback is resumed; a playing or stopped one falls through and a new
-            // playback is created and started over it.
+            // A paused playback is resumed and a playing one left to run; only after a stopped one,
+            // or none, is a new playback created and started.
             if (playback != null && playback.State == KStudioPlaybackState.Paused)
             {
                 playback.Resume();
+                status = "Playing";
+            }
+            else if (playback != null && playback.State == KStudioPlaybackState.Playing)
+            {
                 status = "Playing";
             }
             else
@@ -121,7 +125,10 @@ namespace VVVV.Nodes
                 if (validStreams)
                 {
                     KStudioPlaybackFlags playbackFlags = KStudioPlaybackFlags.QueueFullPlayback;
+                    KStudioPlayback stopped = playback;
                     playback = client.CreatePlayback(filePath, eventStreamSelectors, playbackFlags);
+                    // The stopped playback that the new one replaces is released.
+                    if (stopped != null) stopped.Dispose();
                     status = "Playing";
                     // LoopCount is set before Start so the first run already uses it.
                     playback.LoopCount = loopCount;

@@ -31,7 +31,7 @@ namespace VVVV.Nodes
         public ISpread<bool> FInputEnableDepth;
         [Input("EnableIR", IsSingle = true)]
         public ISpread<bool> FInputEnableIR;
-        [Input("FilePath", IsSingle = true, StringType = StringType.Directory)]
+        [Input("FilePath", IsSingle = true, StringType = StringType.Filename)]
         public ISpread<string> FInputFilePath;
         [Input("BufferSizeInMegaBytes", IsSingle = true)]
         public ISpread<uint> FInputBufferSize;
@@ -65,6 +65,13 @@ namespace VVVV.Nodes
 
         private void StartRecording(string filePath,uint bufferSize)
         {
+            // A running recording is left to run, so a held Record does not start another.
+            if (recording != null && recording.State == KStudioRecordingState.Recording)
+            {
+                status = "Recording";
+                return;
+            }
+
             if (FInputClient.SliceCount > 0)
             {
                 client = FInputClient[0];
@@ -107,8 +114,6 @@ namespace VVVV.Nodes
                 // CollectRecordingStatistics and RecordEntireQueue are both set when the recording
                 // is created.
                 KStudioRecordingFlags recordingFlags = KStudioRecordingFlags.CollectRecordingStatistics | KStudioRecordingFlags.RecordEntireQueue;
-                // Each Record frame creates a new recording and replaces the previous reference
-                // without stopping it.
                 recording = client.CreateRecording(filePath, eventStreamSelectors, bufferSize, recordingFlags);
                 status = "Recording";
                 recording.Start();

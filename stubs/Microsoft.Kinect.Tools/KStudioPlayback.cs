@@ -24,7 +24,7 @@ namespace Microsoft.Kinect.Tools
         Paused
     }
 
-    public class KStudioPlayback
+    public class KStudioPlayback : IDisposable
     {
         private static readonly TimeSpan FrameTime = TimeSpan.FromSeconds(1.0 / Sensor.FramesPerSecond);
 
@@ -140,6 +140,14 @@ namespace Microsoft.Kinect.Tools
         {
             clock.Stop();
             state = KStudioPlaybackState.Stopped;
+        }
+
+        /// <summary>
+        /// Releases the playback: it plays no more.
+        /// </summary>
+        public void Dispose()
+        {
+            Stop();
         }
     }
 }
