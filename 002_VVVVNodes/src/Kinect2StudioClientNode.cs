@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace VVVV.Nodes
 {
     using VVVV.PluginInterfaces.V2;
