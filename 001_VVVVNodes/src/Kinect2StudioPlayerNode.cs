@@ -122,8 +122,8 @@ namespace VVVV.Nodes
                 eventStreams.Add(streamGuid);
             }
 
-            // Validation runs after the loop, so its message overwrites a non-playbackable status
-            // when both fail.
+            // Validation runs only when every stream can be played back, so a non-playbackable
+            // status is kept when both fail.
             enabled = enabled && ValidateStreams(streamGuidList);
 
             if (enabled)

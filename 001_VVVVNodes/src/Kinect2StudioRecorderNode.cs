@@ -118,7 +118,8 @@ namespace VVVV.Nodes
                 eventStreams.Add(streamGuid);
             }
 
-            // A pairing failure overwrites the non-recordable status message.
+            // The pairing is checked only when every stream is recordable, so the non-recordable
+            // status message is kept.
             enabled = enabled && ValidateStreams(streamGuidList);
 
             if (enabled)
